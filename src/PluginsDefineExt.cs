@@ -1,0 +1,28 @@
+public enum Language
+{
+    cn,
+    fanti
+}
+
+public class PluginsDefineExt
+{
+    public static Language _language = Language.fanti;
+    public static string _urlRootBase;
+    public static string _urlRoot;
+    public static string _packageFlag;
+    public static string _reviewVer;
+    public static bool _isFullPackage = false;
+    public static bool _isTest = false;
+    public static bool _isReviewVer = false;
+    public static bool _isVest = false;
+
+    //备用域名，与主域名等长
+    public static string GetBakUrlRootBase(string urlRootBase)
+    {
+        if ("http://cdnres-cn.example/" == urlRootBase)
+            return "http://cdnbak-cn.example/";
+        if ("http://cdnres-hk.example/" == urlRootBase)
+            return "http://cdnbak-hk.example/";
+        return urlRootBase;
+    }
+}
