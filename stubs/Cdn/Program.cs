@@ -6,6 +6,7 @@ using System;
 using System.IO;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 
 public static class Program
@@ -27,7 +28,8 @@ public static class Program
                 await context.Response.Body.WriteAsync(File.ReadAllBytes(path));
             else context.Response.StatusCode = 404;
         });
+        app.Start();
         Console.WriteLine("CDN stand-in serving {0} on 127.0.0.1:{1}", root, args[1]);
-        app.Run();
+        app.WaitForShutdown();
     }
 }
