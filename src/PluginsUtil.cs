@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Text;
 
 public class PluginsUtil
 {
@@ -69,16 +70,7 @@ public class PluginsUtil
 
     public static Exception WriteAllText(string path, string txt)
     {
-        try
-        {
-            Directory.CreateDirectory(Path.GetDirectoryName(path));
-            File.WriteAllText(path, txt);
-            return null;
-        }
-        catch (Exception ex)
-        {
-            return ex;
-        }
+        return WriteAllBytes(path, Encoding.UTF8.GetBytes(txt));
     }
 
     public static Exception DeleteFile(string path)
