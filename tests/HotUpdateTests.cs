@@ -118,7 +118,7 @@ public class HotUpdateTests
         using (Session s = new Session())
         {
             s.Server("0.1.16.0", "0.1.15.0", "same.txt", "S", "dir/new.txt", "N");
-            File.Delete(Path.Combine(s.Root, Session.Cdn + "android_0.1.16.0/same.txt"));
+            s.Delete(Session.Cdn + "android_0.1.16.0/same.txt");
             s.Write("persistent/filelist", Session.Bundle("filelist", Session.Line("same.txt", "S")));
             string output = s.Play();
             Assert.DoesNotContain("APM", output);
@@ -170,7 +170,7 @@ public class ResumeAndExtraFilesTests
         using (Session s = new Session())
         {
             s.Server("0.1.16.0", "0.1.15.0", "a.txt", "A", "b.txt", "B");
-            File.Delete(Path.Combine(s.Root, Session.Cdn + "android_0.1.16.0/a.txt"));
+            s.Delete(Session.Cdn + "android_0.1.16.0/a.txt");
             s.Write("persistent/tmpfilelist.txt", Session.Line("a.txt", "A"));
             string output = s.Play();
             Assert.DoesNotContain("APM", output);
@@ -220,7 +220,7 @@ public class FailureTests
         using (Session s = new Session())
         {
             s.Server("0.1.16.0", "0.1.15.0", "f.txt", "F", "g.txt", "G");
-            File.Delete(Path.Combine(s.Root, Session.Cdn + "android_0.1.16.0/f.txt"));
+            s.Delete(Session.Cdn + "android_0.1.16.0/f.txt");
             string output = s.Play();
             Assert.Contains("APM 1006", output);
             Assert.Contains("热更失败: 1", output);
@@ -236,7 +236,7 @@ public class FailureTests
         using (Session s = new Session())
         {
             s.Server("0.1.16.0", "0.1.15.0", "f.txt", "F");
-            File.Delete(Path.Combine(s.Root, Session.Cdn + "android_0.1.16.0/version.txt"));
+            s.Delete(Session.Cdn + "android_0.1.16.0/version.txt");
             string output = s.Play();
             Assert.Contains("APM 1003", output);
             Assert.Empty(Directory.GetFileSystemEntries(Path.Combine(s.Root, "persistent")));

@@ -35,6 +35,11 @@ public sealed class Session : IDisposable
         return File.Exists(path) ? File.ReadAllText(path) : null;
     }
 
+    public void Delete(string path)
+    {
+        File.Delete(Path.Combine(Root, path));
+    }
+
     public static byte[] Bundle(string name, string text)
     {
         MemoryStream stream = new MemoryStream();
