@@ -61,9 +61,9 @@ public class HotUpdate
         else
         {
             if (PluginsDefineExt._language == Language.cn)
-                _urlRootBase = "http://cdnres-cn.example/";
+                _urlRootBase = "https://cdnres-cn.example/";
             else if (PluginsDefineExt._language == Language.fanti)
-                _urlRootBase = "http://cdnres-hk.example/";
+                _urlRootBase = "https://cdnres-hk.example/";
         }
         PluginsDefineExt._urlRootBase = _urlRootBase;
         Debug.Log("_urlRootBase: " + _urlRootBase);
@@ -118,12 +118,13 @@ public class HotUpdate
         if (null != errInfo)
         {
             APM.Send(APMCode.downloadVersionFailed_1003, errInfo);
+            ShowRetryAlert(_urlRootBase + "versioninfo/versioninfo.txt", OnVersionInfoLoaded);
         }
         else
         {
             string txt = w3.text;
             txt = txt.Replace("\r", "");
-            string[] lines = txt.Split('\n');
+            string[] lines = txt.Split(new char[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
             for (int i = 0; i < lines.Length; i++)
             {
                 var line = lines[i];
@@ -233,6 +234,7 @@ public class HotUpdate
         if (null != errInfo)
         {
             APM.Send(APMCode.downloadVersionFailed_1003, string.Format("{0}\n{1}", PluginsDefine._localVer, errInfo));
+            ShowRetryAlert(_urlRoot + "version.txt", OnServerVersionLoaded);
         }
         else
         {
@@ -334,6 +336,7 @@ public class HotUpdate
         if (null != errInfo)
         {
             APM.Send(APMCode.downloadFilelistFailed_1005, errInfo);
+            ShowRetryAlert(_urlRoot + "fullfilelist", OnServerFullfilelistLoaded);
         }
         else
         {
@@ -355,6 +358,7 @@ public class HotUpdate
         if (null != errInfo)
         {
             APM.Send(APMCode.downloadFilelistFailed_1005, errInfo);
+            ShowRetryAlert(_urlRoot + "vestfilelist", OnServerVestFilelistLoaded);
         }
         else
         {
@@ -373,12 +377,13 @@ public class HotUpdate
         if (null != errInfo)
         {
             APM.Send(APMCode.downloadVersionFailed_1003, errInfo);
+            ShowRetryAlert(_urlRootBase + "forceurlinfo/forceurlinfo.txt?", OnForceUpdateUrlLoaded);
         }
         else
         {
             string txt = w3.text;
             txt = txt.Replace("\r", "");
-            string[] lines = txt.Split('\n');
+            string[] lines = txt.Split(new char[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
             for (int i = 0; i < lines.Length; i++)
             {
                 var line = lines[i];
@@ -405,12 +410,13 @@ public class HotUpdate
         if (null != errInfo)
         {
             APM.Send(APMCode.downloadVersionFailed_1003, errInfo);
+            ShowRetryAlert(_urlRootBase + "reviewinfo/reviewinfo.txt?", OnReviewInfoLoaded);
         }
         else
         {
             string txt = w3.text;
             txt = txt.Replace("\r", "");
-            string[] lines = txt.Split('\n');
+            string[] lines = txt.Split(new char[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
             for (int i = 0; i < lines.Length; i++)
             {
                 var line = lines[i];
@@ -441,6 +447,7 @@ public class HotUpdate
         if (null != errInfo)
         {
             APM.Send(APMCode.downloadFilelistFailed_1005, string.Format("{0}\n{1}", PluginsDefine._serverVer, errInfo));
+            ShowRetryAlert(_urlRoot + (PluginsDefineExt._isFullPackage ? "fullfilelist" : "filelist"), OnServerFilelistLoaded);
         }
         else
         {
@@ -739,6 +746,15 @@ public class HotUpdate
             );
         }
         else _onFinishedCallback();
+    }
+
+    //版本或列表下载失败，提示后重新下载
+    void ShowRetryAlert(string url, Action<WWW, string, string> callback)
+    {
+        WndHotUpdate.Instance.ShowSingleAlert("網絡異常，請檢查網絡後重試", () =>
+        {
+            Load(url, callback, PluginsUtil.Get01Timestamp().ToString(), 5);
+        });
     }
 
     void DelayCall(float delayTime, Action<object> callback, object obj = null)

@@ -19,10 +19,10 @@ public class PluginsDefineExt
     //备用域名，与主域名等长
     public static string GetBakUrlRootBase(string urlRootBase)
     {
-        if ("http://cdnres-cn.example/" == urlRootBase)
-            return "http://cdnbak-cn.example/";
-        if ("http://cdnres-hk.example/" == urlRootBase)
-            return "http://cdnbak-hk.example/";
+        if ("https://cdnres-cn.example/" == urlRootBase)
+            return "https://cdnbak-cn.example/";
+        if ("https://cdnres-hk.example/" == urlRootBase)
+            return "https://cdnbak-hk.example/";
         return urlRootBase;
     }
 }

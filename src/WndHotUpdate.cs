@@ -59,8 +59,12 @@ public class WndHotUpdate : MonoBehaviour
         if (null != _alertTxt)
         {
             GUI.Label(new Rect(20, 100, 600, 60), _alertTxt);
-            if (GUI.Button(new Rect(20, 170, 160, 40), "確定") && null != _onAlertConfirmed)
-                _onAlertConfirmed();
+            if (GUI.Button(new Rect(20, 170, 160, 40), "確定"))
+            {
+                _alertTxt = null;//按下即关闭
+                if (null != _onAlertConfirmed)
+                    _onAlertConfirmed();
+            }
         }
         if (null != _forceUpdateUrl && GUI.Button(new Rect(20, 100, 160, 40), "前往更新"))
             Application.OpenURL(_forceUpdateUrl);

@@ -48,10 +48,10 @@ public class VersionCheckTests
         using (Session s = new Session())
         {
             s.Server("0.1.16.0", "0.1.15.0", "a.txt", "A");
-            s.Write(Session.Cdn + "versioninfo/versioninfo.txt", "default 0.1.15.0\nG_7_1 0.1.16.0");
+            s.Write(Session.Cdn + "versioninfo/versioninfo.txt", "default 0.1.15.0\nG_7_1 0.1.16.0\n");
             s.Write("persistent/version.txt", "0.1.16.0\n0.1.15.0");
             string output = s.Play();
-            Assert.Contains("_urlRoot: http://cdnres-hk.example/android_0.1.16.0/", output);
+            Assert.Contains("_urlRoot: https://cdnres-hk.example/android_0.1.16.0/", output);
             Assert.Contains("local version: 0.1.16.0", output);
             Assert.DoesNotContain("_needLoadCount", output);
         }
@@ -63,7 +63,7 @@ public class VersionCheckTests
         using (Session s = new Session())
         {
             s.Server("0.1.16.0", "0.1.15.0", "a.txt", "A");
-            s.Write(Session.Cdn + "reviewinfo/reviewinfo.txt", "default,android_default 0.1.15.0");
+            s.Write(Session.Cdn + "reviewinfo/reviewinfo.txt", "default,android_default 0.1.15.0\n");
             s.Write(Session.Cdn + "ios_0.1.16.0/version.txt", "0.1.16.0\n0.1.15.0");
             string output = s.Play("platform=ios");
             Assert.Contains("isReviewVer: True", output);
@@ -72,7 +72,7 @@ public class VersionCheckTests
             s.Write(Session.Cdn + "versioninfo/versioninfo.txt", "default 0.1.16.0\nG_7_1_review 0.1.15.0");
             s.Write(Session.Cdn + "android_0.1.15.0/version.txt", "0.1.15.0\n0.1.15.0");
             output = s.Play();
-            Assert.Contains("_urlRoot: http://cdnres-hk.example/android_0.1.15.0/", output);
+            Assert.Contains("_urlRoot: https://cdnres-hk.example/android_0.1.15.0/", output);
             Assert.Contains("热更结束, version: 0.1.15.0", output);
             Assert.Null(s.Read("persistent/a.txt"));
         }
@@ -231,14 +231,15 @@ public class FailureTests
     }
 
     [Fact]
-    public void A_version_file_that_cannot_be_had_is_reported_and_nothing_saved()
+    public void A_version_file_that_cannot_be_had_is_reported_retried_on_the_button_and_nothing_saved()
     {
         using (Session s = new Session())
         {
             s.Server("0.1.16.0", "0.1.15.0", "f.txt", "F");
             s.Delete(Session.Cdn + "android_0.1.16.0/version.txt");
-            string output = s.Play();
-            Assert.Contains("APM 1003", output);
+            string output = s.Play("", "\n");
+            Assert.Contains("GUI: 網絡異常，請檢查網絡後重試", output);
+            Assert.Equal(2, output.Split("APM 1003").Length - 1);
             Assert.Empty(Directory.GetFileSystemEntries(Path.Combine(s.Root, "persistent")));
         }
     }
@@ -270,7 +271,7 @@ public class ForceUpdateTests
         {
             s.Server("0.1.20.0", "0.1.20.0");
             s.Write(Session.Cdn + "ios_0.1.20.0/version.txt", "0.1.20.0\n0.1.20.0");
-            s.Write(Session.Cdn + "forceurlinfo/forceurlinfo.txt", "default http://store.example/app\nG_7_1 http://store.example/g");
+            s.Write(Session.Cdn + "forceurlinfo/forceurlinfo.txt", "default http://store.example/app\nG_7_1 http://store.example/g\n");
             string output = s.Play("platform=ios", "\n");
             Assert.Contains("GUI: [前往更新]", output);
             Assert.Contains("Application.OpenURL: http://store.example/g", output);

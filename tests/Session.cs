@@ -95,12 +95,13 @@ public sealed class Session : IDisposable
         listener.Start();
         int port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
-        using (Process cdn = Start(new[] { "Cdn.dll", cdnRoot ?? Path.Combine(Root, "cdn"), port.ToString() }, null))
+        string certificate = Path.Combine(Root, "cdn.pem");
+        using (Process cdn = Start(new[] { "Cdn.dll", cdnRoot ?? Path.Combine(Root, "cdn"), port.ToString(), certificate }, null, null))
         {
             cdn.StandardOutput.ReadLine();
             List<string> example = new List<string>(options.Values);
             example.Insert(0, "example.dll");
-            using (Process game = Start(example, "http://127.0.0.1:" + port))
+            using (Process game = Start(example, "http://127.0.0.1:" + port, certificate))
             {
                 game.StandardInput.Write(input);
                 game.StandardInput.Close();
@@ -113,7 +114,7 @@ public sealed class Session : IDisposable
         return Output;
     }
 
-    private static Process Start(IEnumerable<string> args, string proxy)
+    private static Process Start(IEnumerable<string> args, string proxy, string certificate)
     {
         ProcessStartInfo info = new ProcessStartInfo("dotnet", args);
         info.WorkingDirectory = AppContext.BaseDirectory;
@@ -123,7 +124,10 @@ public sealed class Session : IDisposable
         info.Environment.Remove("no_proxy");
         info.Environment.Remove("NO_PROXY");
         if (null != proxy)
-            info.Environment["http_proxy"] = proxy;
+        {
+            info.Environment["https_proxy"] = proxy;
+            info.Environment["SSL_CERT_FILE"] = certificate;
+        }
         return Process.Start(info);
     }
 

@@ -1,5 +1,6 @@
 // Stand-in for Unity's WWW: fetches a url in the background through one shared HttpClient, which
-// takes http_proxy from the environment.
+// takes https_proxy from the environment and checks the server's certificate against the trusted ones
+// (SSL_CERT_FILE names them).
 using System;
 using System.Net.Http;
 using System.Text;
