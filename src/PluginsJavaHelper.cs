@@ -54,18 +54,18 @@ public class PluginsJavaHelper
     //meta-data数据不区分数据类型，用完记得检查
     public static T GetMetaData<T>(string name)
     {
-        string reallMethod="";
+        string methodName="";
         System.Type t = typeof(T);
         if(t == typeof(string)){
-            reallMethod="getString";
+            methodName="getString";
         }else if(t == typeof(int)){
-            reallMethod="getInt";
+            methodName="getInt";
         }else{
-            reallMethod="getString";  
+            methodName="getString";  
             //other type
         }
         // Only string and int have their own getter; any other T still goes through getString.
-        return MetaData.Call<T>(reallMethod, name);
+        return MetaData.Call<T>(methodName, name);
     }
 
     private static string _constChannel;
