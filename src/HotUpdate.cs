@@ -651,7 +651,7 @@ public class HotUpdate
             }
 
             WndHotUpdate.Instance.SetTxt(string.Format("正在更新({0}KB/{1}KB)", _loadedBytes / 1024, _needLoadBytes / 1024));
-            WndHotUpdate.Instance.SetProgress((float)_loadedBytes / (float)_needLoadBytes, null);
+            WndHotUpdate.Instance.SetProgress((float)_loadedBytes / _needLoadBytes, null);
         }
     }
 
