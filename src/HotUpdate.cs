@@ -452,10 +452,9 @@ public class HotUpdate
         else
         {
             Dictionary<string, FilelistItemInfo> tmpFileItemMap = null;
-            var tmpfilelistPath = PluginsDefine._persistentRoot + "tmpfilelist.txt";
-            if (File.Exists(tmpfilelistPath))
+            if (File.Exists(_tmpFilelistPath))
             {
-                string tmpfilelistTxt = File.ReadAllText(tmpfilelistPath);
+                string tmpfilelistTxt = File.ReadAllText(_tmpFilelistPath);
                 tmpFileItemMap = PluginsUtil.ParseFilelistMap(tmpfilelistTxt);
                 foreach (var item2 in tmpFileItemMap)
                     _localFileInfoMap[item2.Key] = item2.Value;
@@ -502,10 +501,9 @@ public class HotUpdate
 
             if (false == PluginsDefineExt._isFullPackage)
             {
-                var extfilelistPath = _extFilelistPath;
-                if (File.Exists(extfilelistPath))
+                if (File.Exists(_extFilelistPath))
                 {
-                    string extfilelistTxt = File.ReadAllText(extfilelistPath);
+                    string extfilelistTxt = File.ReadAllText(_extFilelistPath);
                     Dictionary<string, FilelistItemInfo> extFileItemMap = PluginsUtil.ParseFilelistMap(extfilelistTxt);
                     foreach (var item3 in extFileItemMap)
                     {
@@ -723,7 +721,7 @@ public class HotUpdate
                     APM.Send(APMCode.saveVersionFailed_1009, ex.Message);
                     Debug.LogError(ex);
                 }
-                ex = PluginsUtil.DeleteFile(PluginsDefine._persistentRoot + "tmpfilelist.txt");
+                ex = PluginsUtil.DeleteFile(_tmpFilelistPath);
                 if (null != ex)
                     Debug.LogError(ex);
             }
